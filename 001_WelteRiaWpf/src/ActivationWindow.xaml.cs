@@ -94,7 +94,7 @@ public partial class ActivationWindow : Window
     }
 
     /// <summary>
-    /// A machine counts as activated only when the kind is `Valid` and a payload is present. For an
+    /// A machine counts as activated only when the kind is `Licensed` and a payload is present. For an
     /// activated machine with renew not forced, the tabs are hidden and the renew button is shown.
     /// Once renew is forced, the tabs appear and the renew button hides.
     /// </summary>
@@ -104,7 +104,7 @@ public partial class ActivationWindow : Window
         StatusLine.Text = "当前状态：" + status.DisplayText
             + (string.IsNullOrEmpty(status.Message) ? string.Empty : "\n" + status.Message);
 
-        var activated = status.Kind == LicenseStatusKind.Valid && status.Payload != null;
+        var activated = status.Kind == LicenseStatusKind.Licensed && status.Payload != null;
         ActivatedPanel.Visibility = activated ? Visibility.Visible : Visibility.Collapsed;
         ActivationTabs.Visibility = (!activated || _forceShowActivation) ? Visibility.Visible : Visibility.Collapsed;
         RenewButton.Visibility = (activated && !_forceShowActivation) ? Visibility.Visible : Visibility.Collapsed;

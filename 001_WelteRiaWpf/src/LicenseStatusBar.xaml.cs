@@ -56,11 +56,11 @@ public partial class LicenseStatusBar : System.Windows.Controls.UserControl
         StatusText.Text = status.DisplayText;
         StatusText.ToolTip = status.Message;
         string bg, border, fg, dot;
-        // `Valid` and `Trial` each get their own palette, and every other kind falls back to the
+        // `Licensed` and `Trial` each get their own palette, and every other kind falls back to the
         // error palette.
         switch (status.Kind)
         {
-            case LicenseStatusKind.Valid:
+            case LicenseStatusKind.Licensed:
                 bg = "#ECFDF5"; border = "#A7F3D0"; fg = "#047857"; dot = "#10B981";
                 break;
             case LicenseStatusKind.Trial:

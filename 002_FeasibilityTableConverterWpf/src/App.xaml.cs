@@ -20,7 +20,7 @@ public partial class App : System.Windows.Application
         // first argument opens the window instead.
         if (e.Args.Length >= 1 && string.Equals(e.Args[0], "--convert", StringComparison.OrdinalIgnoreCase))
         {
-            if (!LicenseCli.TryParse(e.Args, "--convert", needed: 2,
+            if (!LicenseCli.TryParse(e.Args, "--convert", positionalCount: 2,
                     out var positional, out var licDir, out var usage))
             {
                 Console.Error.WriteLine("ERR:用法 --convert <in.xlsx> <out.docx> [--license-dir <dir>]（" + usage + "）");
@@ -29,14 +29,14 @@ public partial class App : System.Windows.Application
             }
 
             int exit = LicenseCli.RunGated(
-                productCode: "FTC",
+                product: "FTC",
                 licenseDir: licDir,
-                body: () =>
+                action: () =>
                 {
                     var measurer = new WindowsFontWidthMeasurer();
                     // Each command-line run builds its own measurer, and the body returns the
                     // converted sheet count as invariant-culture text.
-                    int count = ExcelToWordConverter.Convert(positional[0], positional[1], keepBold: true, measurer: measurer);
+                    int count = ExcelToWordConverter.Convert(positional[0], positional[1], firstRowHeader: true, fontMeasurer: measurer);
                     return count.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 },
                 stdout: Console.Out,

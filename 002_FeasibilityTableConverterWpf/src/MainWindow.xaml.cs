@@ -121,7 +121,7 @@ public partial class MainWindow : System.Windows.Window
             // The conversion runs off the UI thread so the window stays responsive, and it returns
             // the number of sheets converted.
             var converted = await System.Threading.Tasks.Task.Run(() =>
-                ExcelToWordConverter.Convert(sourcePath, destinationPath, keepBold: true, measurer: _measurer));
+                ExcelToWordConverter.Convert(sourcePath, destinationPath, firstRowHeader: true, fontMeasurer: _measurer));
             _lastOutputPath = destinationPath;
             // 实际转换成功后方记账，返回附加说明。
             string licenseNote = LicenseUi.CompleteExport(_gate, exportLease);

@@ -110,12 +110,12 @@ namespace WelteRia.Core.Licensing
     {
         private IDisposable _lease;
 
-        internal ExportTicket(bool allowed, bool consumesTrial, LicenseStatus status, string denyMessage)
+        internal ExportTicket(bool allowed, bool consumesTrial, LicenseStatus status, string blockMessage = null)
         {
             Allowed = allowed;
             ConsumesTrial = consumesTrial;
             Status = status;
-            DenyMessage = denyMessage;
+            DenyMessage = blockMessage;
         }
 
         public bool Allowed { get; }

@@ -32,7 +32,7 @@ namespace WelteRia.Core.Tests
             using var kit = new LicenseTestKit();
             var xlsx = Path.Combine(kit.Directory, "in.xlsx");
             Directory.CreateDirectory(kit.Directory);
-            TestWorkbook.Create(xlsx, w => w.AddSheet("表1", null, new[] { new object[] { "序号", "名称" }, new object[] { 1.0, "甲" } }));
+            TestWorkbook.Create(xlsx, w => w.AddSheet("表1", null, new[] { new object[] { "序号", "名称" }, new object[] { 1, "甲" } }));
             string[] Args(int i) => new[] { "--convert", xlsx, Path.Combine(kit.Directory, $"out{i}.docx"), "--license-dir", kit.Directory };
 
             var failed = RunConvert(Args(0), (_, _) => throw new IOException("磁盘已满"));

@@ -1,7 +1,7 @@
 /*
  * Builds small .xlsx workbooks for the tests with the Open XML SDK: each sheet gets an optional
  * line above its table and a fully bordered table whose first row is bold. Strings are inline,
- * doubles use the #,##0.00 format and DateTimes the built-in date format 14.
+ * ints use General, doubles the #,##0.00 format and DateTimes the built-in date format 14.
  */
 using System;
 using System.IO;
@@ -61,6 +61,7 @@ namespace WelteRia.Core.Tests
                     var value = table[r][c];
                     row.Append(value switch
                     {
+                        int number => NumberCell(reference, number, Bordered),
                         double number => NumberCell(reference, number, Money),
                         DateTime date => NumberCell(reference, (date - new DateTime(1899, 12, 30)).TotalDays, Date),
                         string text => TextCell(reference, text, r == 0 ? BoldBordered : Bordered),

@@ -121,7 +121,7 @@ namespace WelteRia.Core.Tests
         }
 
         [Fact]
-        public async Task ClockSetBackBeforeTheAnchor_IsClockTampered()
+        public async Task ClockSetBackBeforeTheAnchorOrTheIssueTime_IsClockTampered()
         {
             using var kit = new LicenseTestKit();
             var gate = kit.Gate();
@@ -134,6 +134,12 @@ namespace WelteRia.Core.Tests
             var status = await gate.EvaluateAsync();
             Assert.Equal(LicenseStatusKind.ClockTampered, status.Kind);
             Assert.False((await gate.BeginExportAsync()).Allowed);
+
+            using var fresh = new LicenseTestKit();
+            var freshGate = fresh.Gate();
+            freshGate.Store.Save(ProductCodes.FeasibilityTableConverter, fresh.Token(expiresAt: fresh.Now.AddDays(300)));
+            fresh.Now = fresh.Now.AddDays(-32);
+            Assert.Equal(LicenseStatusKind.ClockTampered, (await freshGate.EvaluateAsync()).Kind);
         }
 
         [Fact]

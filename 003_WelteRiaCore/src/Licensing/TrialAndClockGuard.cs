@@ -101,7 +101,7 @@ namespace WelteRia.Core.Licensing
         {
             var state = Read();
             state.LastSeen = serverTimeUnix;
-            Write(state, replaceAnchor: true);
+            Write(state);
         }
 
         private GuardState Read()
@@ -121,13 +121,13 @@ namespace WelteRia.Core.Licensing
         }
 
         /// <summary>
-        /// Writes the file and the registry copy. A reset writes the anchor as given even when the
-        /// copy holds a later one; otherwise the copies only ever grow.
+        /// Writes the file and the registry copy. Every caller read the state first, so it already
+        /// holds the larger figures of both copies, and a reset's anchor is written as given.
         /// </summary>
-        private void Write(GuardState state, bool replaceAnchor = false)
+        private void Write(GuardState state)
         {
             AtomicFileWriter.WriteBytes(_statePath, LicenseJson.SerializeToUtf8(state), ".statetmp", false);
-            WriteRegistry(state, replaceAnchor);
+            WriteRegistry(state);
         }
 
         private GuardState ReadRegistry()
@@ -151,7 +151,7 @@ namespace WelteRia.Core.Licensing
             }
         }
 
-        private void WriteRegistry(GuardState state, bool replaceAnchor)
+        private void WriteRegistry(GuardState state)
         {
             if (_registrySubKey.Length == 0 || !OperatingSystem.IsWindows()) return;
             try
@@ -159,8 +159,7 @@ namespace WelteRia.Core.Licensing
                 using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(_registrySubKey))
                 {
                     key.SetValue(_product + ".Used", state.Used, Microsoft.Win32.RegistryValueKind.DWord);
-                    if (replaceAnchor || !(key.GetValue(_product + ".LastSeen") is long seen) || seen < state.LastSeen)
-                        key.SetValue(_product + ".LastSeen", state.LastSeen, Microsoft.Win32.RegistryValueKind.QWord);
+                    key.SetValue(_product + ".LastSeen", state.LastSeen, Microsoft.Win32.RegistryValueKind.QWord);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)

@@ -86,9 +86,26 @@ namespace WelteRia.Core.Tests
         [InlineData(1.5, "0.0#", "1.5")]
         [InlineData(0.000012, "General", "1.2e-05")]
         [InlineData(42, "General", "42")]
+        [InlineData(-1.5, "[$-409]General", "-1.5")]
+        [InlineData(-5, "General;(General)", "(5)")]
+        [InlineData(7, "@", "7")]
         public void NumberFormatter_FollowsTheExcelPattern(double value, string pattern, string expected)
         {
             Assert.Equal(expected, ExcelNumberFormatter.FormatNumber(value, pattern));
+        }
+
+        [Fact]
+        public void Reader_ShowsTimeOnlyFormatsAsTheTimeTheSheetShows()
+        {
+            var xlsx = Path.Combine(_dir, "工期.xlsx");
+            TestWorkbook.Create(xlsx, w => w.AddSheet("表1", null, new[]
+            {
+                new object[] { "序号", "开始", "工期" },
+                new object[] { 1, new TimeSpan(12, 30, 0), new TimeSpan(1, 6, 0, 15) }
+            }));
+
+            Assert.Equal(new[] { "12:30", "30:00:15" },
+                ExcelReader.ReadEligibleSheets(xlsx)[0].Populated.Skip(4).Select(c => c.DisplayValue));
         }
 
         [Fact]

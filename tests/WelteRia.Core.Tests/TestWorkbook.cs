@@ -1,7 +1,8 @@
 /*
  * Builds small .xlsx workbooks for the tests with the Open XML SDK: each sheet gets an optional
  * line above its table and a fully bordered table whose first row is bold. Strings are inline,
- * ints use General, doubles the #,##0.00 format and DateTimes the built-in date format 14.
+ * ints use General, doubles the #,##0.00 format, DateTimes the built-in date format 14 and TimeSpans
+ * h:mm, or [h]:mm:ss from a day up.
  */
 using System;
 using System.IO;
@@ -14,7 +15,7 @@ namespace WelteRia.Core.Tests
 {
     internal sealed class TestWorkbook
     {
-        private const uint Bordered = 1, BoldBordered = 2, Money = 3, Date = 4;
+        private const uint Bordered = 1, BoldBordered = 2, Money = 3, Date = 4, Time = 5, Elapsed = 6;
 
         private readonly SpreadsheetDocument _document;
         private readonly Sheets _sheets;
@@ -36,7 +37,9 @@ namespace WelteRia.Core.Tests
                     new CellFormat { BorderId = 1 },
                     new CellFormat { BorderId = 1, FontId = 1 },
                     new CellFormat { BorderId = 1, NumberFormatId = 164 },
-                    new CellFormat { BorderId = 1, NumberFormatId = 14 }));
+                    new CellFormat { BorderId = 1, NumberFormatId = 14 },
+                    new CellFormat { BorderId = 1, NumberFormatId = 20 },
+                    new CellFormat { BorderId = 1, NumberFormatId = 46 }));
         }
 
         public static void Create(string path, Action<TestWorkbook> build)
@@ -64,6 +67,7 @@ namespace WelteRia.Core.Tests
                         int number => NumberCell(reference, number, Bordered),
                         double number => NumberCell(reference, number, Money),
                         DateTime date => NumberCell(reference, (date - new DateTime(1899, 12, 30)).TotalDays, Date),
+                        TimeSpan time => NumberCell(reference, time.TotalDays, time.Days > 0 ? Elapsed : Time),
                         string text => TextCell(reference, text, r == 0 ? BoldBordered : Bordered),
                         _ => new Cell { CellReference = reference, StyleIndex = Bordered }
                     });

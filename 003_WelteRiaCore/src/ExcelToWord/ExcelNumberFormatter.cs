@@ -3,8 +3,9 @@
  * section for the value's sign and drops color tags. It then swaps each literal token for a
  * private-use placeholder character so that digits or symbols inside literals are not read as
  * placeholders. Next it matches the remaining section against one numeric shape and builds the
- * number in decimal arithmetic, putting the literals back at the end. "General" patterns go to
- * FormatGeneral. Any shape, parse or overflow it cannot handle falls back to FormatShortestFloat.
+ * number in decimal arithmetic, putting the literals back at the end. "General" and "@" patterns,
+ * and a General token among literals, go to FormatGeneral. Any shape, parse or overflow it cannot
+ * handle falls back to FormatShortestFloat.
  */
 using System;
 using System.Collections.Generic;
@@ -49,7 +50,8 @@ namespace WelteRia.Core.ExcelToWord
         {
             // A null or empty pattern is treated as General.
             var normalized = string.IsNullOrEmpty(pattern) ? "General" : pattern;
-            if (string.Equals(normalized, "general", StringComparison.OrdinalIgnoreCase))
+            // The text format "@" shows a number as General does.
+            if (string.Equals(normalized, "general", StringComparison.OrdinalIgnoreCase) || normalized == "@")
             {
                 return FormatGeneral(value);
             }
@@ -111,13 +113,19 @@ namespace WelteRia.Core.ExcelToWord
             {
                 // Leftover placeholders or a '[' mean the section holds a shape this parser does
                 // not cover, such as an unrecognized bracket tag. A section with neither is
-                // treated as pure literal text.
+                // treated as literal text, in which a General token shows the number; only
+                // section 0 keeps the value's sign, as with numeric sections.
                 if (section.IndexOfAny(new[] { '0', '#', '?', '[' }) >= 0)
                 {
                     return FormatShortestFloat(value); // unrecognized numeric shape; return unquoted shortest representation
                 }
 
                 result = section; // pure-literal section
+                var general = result.IndexOf("General", StringComparison.OrdinalIgnoreCase);
+                if (general >= 0)
+                {
+                    result = result.Remove(general, 7).Insert(general, FormatGeneral(sectionIndex == 0 ? value : Math.Abs(value)));
+                }
             }
             else
             {
@@ -128,8 +136,8 @@ namespace WelteRia.Core.ExcelToWord
                 var suffix = numeric.Groups[5].Value;
 
                 // The decimal comes from the shortest round-trip text of the double, so it carries
-                // exactly the digits that text shows. If that text will not parse as a decimal,
-                // the shortest float text is returned instead.
+                // exactly the digits that text shows. If that text will not parse as a decimal, or
+                // the decimal cannot hold all its digits, the shortest float text is returned instead.
                 if (!TryParseShortestDecimal(value, out var numericValue))
                 {
                     return FormatShortestFloat(value); // exponent out of decimal range; exact shortest representation
@@ -310,7 +318,10 @@ namespace WelteRia.Core.ExcelToWord
 
         private static bool TryParseShortestDecimal(double value, out decimal dec)
         {
-            return decimal.TryParse(FormatShortestFloat(value), NumberStyles.Float, CultureInfo.InvariantCulture, out dec);
+            // Digits past the 28th decimal place are rounded away, or all of them for a tiny value,
+            // so the decimal must read back as the same double.
+            return decimal.TryParse(FormatShortestFloat(value), NumberStyles.Float, CultureInfo.InvariantCulture, out dec) &&
+                double.Parse(dec.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture) == value;
         }
 
         /// <summary>

@@ -604,14 +604,17 @@ namespace WelteRia.Core.ExcelToWord
             if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
             {
                 // A number is shown as a date only when the style's format is a date format and
-                // the serial converts. Otherwise, including a failed conversion, it goes through
-                // the number formatter with the style's format code.
+                // the serial converts; a time-only format shows just the time. Otherwise,
+                // including a failed conversion, it goes through the number formatter with the
+                // style's format code.
                 if (styleInfo.IsDateFormat)
                 {
                     DateTime? dt = FromExcelSerialDate(number, isDate1904);
                     if (dt != null)
                     {
-                        display = FormatDateTime(dt.Value);
+                        display = IsTimeOnlyFormat(styleInfo.NumberFormat)
+                            ? FormatTime(number, styleInfo.NumberFormat)
+                            : FormatDateTime(dt.Value);
                         return true;
                     }
                 }
@@ -668,6 +671,19 @@ namespace WelteRia.Core.ExcelToWord
                 return dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
             return dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Rounds to whole seconds and shows HH:mm, with :ss when the format has seconds; an
+        /// elapsed format such as [h]:mm:ss counts whole days into the hours, so 1.25 gives 30:00:00.
+        /// </summary>
+        private static string FormatTime(double serial, string numFmt)
+        {
+            TimeSpan time = TimeSpan.FromSeconds(Math.Round(serial * 86400));
+            long hours = ElapsedTimeRegex.IsMatch(numFmt) ? (long)time.TotalHours : time.Hours;
+            bool seconds = StripQuotesAndBracketsRegex.Replace(numFmt, string.Empty).IndexOfAny(new[] { 's', 'S' }) >= 0;
+            string rest = time.ToString(seconds ? "\\:mm\\:ss" : "\\:mm", CultureInfo.InvariantCulture);
+            return hours.ToString("00", CultureInfo.InvariantCulture) + rest;
         }
 
         /// <summary>
@@ -881,6 +897,22 @@ namespace WelteRia.Core.ExcelToWord
             }
             string stripped = StripQuotesAndBracketsRegex.Replace(numFmt, string.Empty);
             return DateTokenRegex.IsMatch(stripped);
+        }
+
+        private static readonly Regex ElapsedTimeRegex = new Regex(
+            "\\[[hms]+\\]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex DayOrYearTokenRegex = new Regex(
+            "[yd]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+        /// <summary>
+        /// A date format with no year or day token that shows hours, seconds or elapsed time is
+        /// time-only: h:mm, mm:ss and [h]:mm are, while yyyy/mm/dd and mmm-yy are not.
+        /// </summary>
+        private static bool IsTimeOnlyFormat(string numFmt)
+        {
+            string stripped = StripQuotesAndBracketsRegex.Replace(numFmt, string.Empty);
+            return !DayOrYearTokenRegex.IsMatch(stripped) &&
+                (stripped.IndexOfAny(new[] { 'h', 'H', 's', 'S' }) >= 0 || ElapsedTimeRegex.IsMatch(numFmt));
         }
 
         private static readonly Regex CellRefRegex = new Regex(

@@ -124,7 +124,7 @@ namespace WelteRia.Core.ExcelToWord
                 var general = result.IndexOf("General", StringComparison.OrdinalIgnoreCase);
                 if (general >= 0)
                 {
-                    result = result.Remove(general, 7).Insert(general, FormatGeneral(sectionIndex == 0 ? value : Math.Abs(value)));
+                    result = result.Remove(general, "General".Length).Insert(general, FormatGeneral(sectionIndex == 0 ? value : Math.Abs(value)));
                 }
             }
             else

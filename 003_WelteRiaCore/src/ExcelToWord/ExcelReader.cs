@@ -612,7 +612,7 @@ namespace WelteRia.Core.ExcelToWord
                     DateTime? dt = FromExcelSerialDate(number, isDate1904);
                     if (dt != null)
                     {
-                        display = IsTimeOnlyFormat(styleInfo.NumberFormat)
+                        display = styleInfo.IsTimeOnlyFormat
                             ? FormatTime(number, styleInfo.NumberFormat)
                             : FormatDateTime(dt.Value);
                         return true;
@@ -826,6 +826,7 @@ namespace WelteRia.Core.ExcelToWord
                     {
                         NumberFormat = numFmt,
                         IsDateFormat = isDateFormat,
+                        IsTimeOnlyFormat = isDateFormat && IsTimeOnlyFormat(numFmt),
                         IsBold = isBold,
                         TopSolid = b.Top,
                         LeftSolid = b.Left,
@@ -1005,6 +1006,7 @@ namespace WelteRia.Core.ExcelToWord
             /// </summary>
             public string NumberFormat { get; set; } = "General";
             public bool IsDateFormat { get; set; }
+            public bool IsTimeOnlyFormat { get; set; }
             public bool IsBold { get; set; }
             /// <summary>
             /// The per-side solid flags are what ExtractSheetTable tests to find the table frame.

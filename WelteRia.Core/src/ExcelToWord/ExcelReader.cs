@@ -303,7 +303,7 @@ namespace WelteRia.Core.ExcelToWord
                 }
             }
 
-            List<int> activeLeftCols = new List<int>();
+            List<int> rightEdgeCandidates = new List<int>();
             // Columns join the header while their top-row cell has a solid top border, and the
             // first gap ends it: top borders on B3:E3 and none on F3 give columns 2 to 5.
             for (int c = left; c < nextHeaderCol; c++)
@@ -312,16 +312,16 @@ namespace WelteRia.Core.ExcelToWord
                 {
                     break;
                 }
-                activeLeftCols.Add(c);
+                rightEdgeCandidates.Add(c);
             }
             // If the 序号 cell itself lacks a top border, the sheet yields no table, even when later
             // anchors exist.
-            if (activeLeftCols.Count == 0)
+            if (rightEdgeCandidates.Count == 0)
             {
                 return null;
             }
 
-            int headerRight = activeLeftCols[activeLeftCols.Count - 1];
+            int headerRight = rightEdgeCandidates[rightEdgeCandidates.Count - 1];
             // Stops the downward scan at the first later 序号 whose column lies inside the header
             // span, so a second table stacked below ends this one; anchors outside the span do not
             // limit it.
@@ -344,21 +344,21 @@ namespace WelteRia.Core.ExcelToWord
             // and only the corners found on earlier rows count.
             for (int r = top; r < nextHeaderRow; r++)
             {
-                if (activeLeftCols.Count == 0 || !HasSolidBorder(r, left, 1))
+                if (rightEdgeCandidates.Count == 0 || !HasSolidBorder(r, left, 1))
                 {
                     break;
                 }
 
                 // Candidate right edges only shrink: a column stays only while every row so far
                 // has a solid right border in it.
-                activeLeftCols = activeLeftCols.Where(c => HasSolidBorder(r, c, 3)).ToList();
-                if (activeLeftCols.Count == 0)
+                rightEdgeCandidates = rightEdgeCandidates.Where(c => HasSolidBorder(r, c, 3)).ToList();
+                if (rightEdgeCandidates.Count == 0)
                 {
                     break;
                 }
 
-                HashSet<int> activeColumns = new HashSet<int>(activeLeftCols);
-                int rightBoundary = activeLeftCols[activeLeftCols.Count - 1];
+                HashSet<int> activeColumns = new HashSet<int>(rightEdgeCandidates);
+                int rightBoundary = rightEdgeCandidates[rightEdgeCandidates.Count - 1];
                 // The bottom line is walked from the left column and stops at its first gap. A
                 // column can be a bottom-right corner only if every cell from the left column to
                 // it has a solid bottom border on this row and it is still a right-edge candidate.
@@ -524,8 +524,7 @@ namespace WelteRia.Core.ExcelToWord
             // empty.
             if (dataType == CellValues.InlineString)
             {
-                string inline = cell.InlineString?.InnerText ?? string.Empty;
-                display = inline;
+                display = cell.InlineString?.InnerText ?? string.Empty;
                 isString = true;
                 return true;
             }

@@ -122,8 +122,8 @@ namespace WelteRia.Core.ExcelToWord
                 MainDocumentPart mainPart = document.MainDocumentPart ?? throw new InvalidOperationException("Word 模板缺少主文档部分。");
                 // A missing Document or Body is created so the later steps can always append to a
                 // body.
-                Document docx = mainPart.Document ?? (Document)(mainPart.Document = new Document(new Body()));
-                Body body = docx.Body ?? (Body)(docx.Body = new Body());
+                Document docx = mainPart.Document ?? (mainPart.Document = new Document(new Body()));
+                Body body = docx.Body ?? (docx.Body = new Body());
                 ConfigureStyles(mainPart);
                 // Must run before the body is cleared because it reads and edits the template's
                 // own section properties; it returns the usable text width in EMU.
@@ -379,7 +379,7 @@ namespace WelteRia.Core.ExcelToWord
             // One font size is used for the whole table: each non-prose cell can lower it, and it
             // never rises above BaseSize.
             double fontSize = BaseSize;
-            var noWrapKeys = new HashSet<string>();
+            var proseKeys = new HashSet<string>();
             var fitTextKeys = new HashSet<string>();
             foreach (CellEntry entry in entries)
             {
@@ -401,7 +401,7 @@ namespace WelteRia.Core.ExcelToWord
                     && entry.MeasuredPt * 1.06 > availableWidth;
                 if (likelyProse)
                 {
-                    noWrapKeys.Add(entry.Source.Coordinate);
+                    proseKeys.Add(entry.Source.Coordinate);
                     continue;
                 }
 
@@ -425,16 +425,16 @@ namespace WelteRia.Core.ExcelToWord
             foreach (CellEntry entry in entries)
             {
                 var key = (entry.RelRow, entry.RelCol);
-                if (!mergeByCoverage.TryGetValue(key, out MergedRange barrierCandidate))
+                if (!mergeByCoverage.TryGetValue(key, out MergedRange coveringMerge))
                 {
                     anchorByRelativeCell[key] = entry;
                     continue;
                 }
 
-                var barrierKey = (barrierCandidate.MinRow - data.Top, barrierCandidate.MinCol - data.Left);
-                if (!anchorByRelativeCell.ContainsKey(barrierKey))
+                var anchorKey = (coveringMerge.MinRow - data.Top, coveringMerge.MinCol - data.Left);
+                if (!anchorByRelativeCell.ContainsKey(anchorKey))
                 {
-                    anchorByRelativeCell[barrierKey] = entry;
+                    anchorByRelativeCell[anchorKey] = entry;
                 }
             }
 
@@ -537,9 +537,9 @@ namespace WelteRia.Core.ExcelToWord
                         tcProperties.AppendChild(new VerticalMerge { Val = verticalMerge.Value });
                     }
 
-                    // Every cell with text gets NoWrap except those in noWrapKeys (the prose
-                    // cells), so short labels and numbers stay on one line at the shrunken size.
-                    if (entry != null && !noWrapKeys.Contains(entry.Source.Coordinate))
+                    // Every cell with text gets NoWrap except the prose cells in proseKeys, so
+                    // short labels and numbers stay on one line at the shrunken size.
+                    if (entry != null && !proseKeys.Contains(entry.Source.Coordinate))
                     {
                         tcProperties.AppendChild(new NoWrap());
                     }
@@ -566,12 +566,12 @@ namespace WelteRia.Core.ExcelToWord
                         string alignment = entry.Source.HorizontalAlignment;
                         if (alignment == "center")
                         {
-                            ((ParagraphProperties)paragraph.ParagraphProperties)
+                            paragraph.ParagraphProperties
                                 .AppendChild(new Justification { Val = JustificationValues.Center });
                         }
                         else if (alignment == "right" || (string.IsNullOrEmpty(alignment) || alignment == "general") && entry.Source.IsNumericValue)
                         {
-                            ((ParagraphProperties)paragraph.ParagraphProperties)
+                            paragraph.ParagraphProperties
                                 .AppendChild(new Justification { Val = JustificationValues.Right });
                         }
 

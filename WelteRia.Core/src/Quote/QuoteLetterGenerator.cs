@@ -65,9 +65,9 @@ public static class QuoteLetterGenerator
 
             // 读取 document.xml
             string documentXml;
-            using (var stream = new StreamReader(documentEntry.Open(), Encoding.UTF8))
+            using (var reader = new StreamReader(documentEntry.Open(), Encoding.UTF8))
             {
-                documentXml = stream.ReadToEnd();
+                documentXml = reader.ReadToEnd();
             }
 
             // 替换所有占位符
@@ -98,40 +98,23 @@ public static class QuoteLetterGenerator
     /// </summary>
     private static Dictionary<string, string> BuildReplacements(QuoteCalculationResult result)
     {
-        var r = result;
-
-        // 折扣百分比格式化（去尾零）
-        var discountStr = (r.Discount * 100m).ToString("0.##", CultureInfo.InvariantCulture) + "%";
-        var formattedNetPriceDocumentTitle = r.DocumentTitle;
-        var formattedClientName = r.ClientName;
-        var formattedIntroduction = r.Introduction;
-        var formattedInvestment = QuoteCalculator.FmtTrim(r.NormalizedInvestmentWan);
-        var formattedIndustryCoeff = QuoteCalculator.FmtCoeff(r.IndustryCoefficient);
-        var formattedComplexityCoeff = QuoteCalculator.FmtCoeff(r.ComplexityCoefficient);
-        var formattedMarketPrice = QuoteCalculator.FmtMoney(r.MarketPriceWan);
-        var formattedQuotedPrice = QuoteCalculator.FmtMoney(r.QuotedPriceWan);
-        var formattedDiscount = discountStr;
-        var formattedDiscountedPrice = QuoteCalculator.FmtMoney(r.DiscountedPriceWan);
-        var formattedMarketFormula = r.MarketPriceFormula;
-        var formattedQuotingUnit = r.QuotingUnit;
-        var formattedDate = r.FormattedDate;
-
         // 包含所有需要替换的标记（占位符 → 数值）
         return new Dictionary<string, string>
         {
-            ["{{TITLE}}"] = formattedNetPriceDocumentTitle,
-            ["{{CLIENT_NAME}}"] = formattedClientName,
-            ["{{INTRODUCTION}}"] = formattedIntroduction,
-            ["{{INVESTMENT}}"] = formattedInvestment,
-            ["{{INDUSTRY_COEFFICIENT}}"] = formattedIndustryCoeff,
-            ["{{COMPLEXITY_COEFFICIENT}}"] = formattedComplexityCoeff,
-            ["{{MARKET_PRICE}}"] = formattedMarketPrice,
-            ["{{DISCOUNT}}"] = formattedDiscount,
-            ["{{DISCOUNTED_PRICE}}"] = formattedDiscountedPrice,
-            ["{{QUOTED_PRICE}}"] = formattedQuotedPrice,
-            ["{{MARKET_FORMULA}}"] = formattedMarketFormula,
-            ["{{QUOTING_UNIT}}"] = formattedQuotingUnit,
-            ["{{DATE}}"] = formattedDate
+            ["{{TITLE}}"] = result.DocumentTitle,
+            ["{{CLIENT_NAME}}"] = result.ClientName,
+            ["{{INTRODUCTION}}"] = result.Introduction,
+            ["{{INVESTMENT}}"] = QuoteCalculator.FmtTrim(result.NormalizedInvestmentWan),
+            ["{{INDUSTRY_COEFFICIENT}}"] = QuoteCalculator.FmtCoeff(result.IndustryCoefficient),
+            ["{{COMPLEXITY_COEFFICIENT}}"] = QuoteCalculator.FmtCoeff(result.ComplexityCoefficient),
+            ["{{MARKET_PRICE}}"] = QuoteCalculator.FmtMoney(result.MarketPriceWan),
+            // 折扣百分比格式化（去尾零）
+            ["{{DISCOUNT}}"] = (result.Discount * 100m).ToString("0.##", CultureInfo.InvariantCulture) + "%",
+            ["{{DISCOUNTED_PRICE}}"] = QuoteCalculator.FmtMoney(result.DiscountedPriceWan),
+            ["{{QUOTED_PRICE}}"] = QuoteCalculator.FmtMoney(result.QuotedPriceWan),
+            ["{{MARKET_FORMULA}}"] = result.MarketPriceFormula,
+            ["{{QUOTING_UNIT}}"] = result.QuotingUnit,
+            ["{{DATE}}"] = result.FormattedDate
         };
     }
 

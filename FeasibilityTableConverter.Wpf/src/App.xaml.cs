@@ -24,7 +24,7 @@ public partial class App : System.Windows.Application
                     out var positional, out var licDir, out var usage))
             {
                 Console.Error.WriteLine("ERR:用法 --convert <in.xlsx> <out.docx> [--license-dir <dir>]（" + usage + "）");
-                Shutdown(64);
+                Shutdown(LicenseCli.ExitUsage);
                 return;
             }
 

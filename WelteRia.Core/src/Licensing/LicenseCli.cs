@@ -98,7 +98,7 @@ namespace WelteRia.Core.Licensing
 
             // Explicit options take priority over licenseDir. With neither, the default locations
             // are used.
-            var options0 = options ?? (licenseDir != null
+            var gateOptions = options ?? (licenseDir != null
                 ? LicenseGateOptions.ForIsolatedDirectory(licenseDir)
                 : new LicenseGateOptions());
 
@@ -106,7 +106,7 @@ namespace WelteRia.Core.Licensing
             ExportTicket ticket;
             try
             {
-                gate = new LicenseGate(product, options0);
+                gate = new LicenseGate(product, gateOptions);
                 // The async check runs on the thread pool while the caller blocks on it. GetResult
                 // rethrows the original exception, which the catch below turns into a denial.
                 ticket = System.Threading.Tasks.Task.Run(() => gate.BeginExportAsync()).GetAwaiter().GetResult();

@@ -226,7 +226,7 @@ namespace WelteRia.Core.Licensing
                 case LicenseStatusKind.TrialExhausted:
                     return new ExportTicket(
                         allowed: false, consumesTrial: false, status: status,
-                        blockMessage: $"{3} 次免费导出已用完，请点击「激活 / 授权管理」输入卡密激活后继续使用。");
+                        blockMessage: $"{TrialAndClockGuard.TrialExports} 次免费导出已用完，请点击「激活 / 授权管理」输入卡密激活后继续使用。");
 
                 case LicenseStatusKind.Expired:
                     return new ExportTicket(

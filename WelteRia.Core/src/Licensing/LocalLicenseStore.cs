@@ -79,13 +79,13 @@ namespace WelteRia.Core.Licensing
         {
             // Capacity 2: at most this product's file and the ALL file.
             var list = new List<StoredLicense>(2);
-            foreach (var filePrefix in new[] { requestedProduct, ProductCodes.All })
+            foreach (var fileProduct in new[] { requestedProduct, ProductCodes.All })
             {
-                var path = GetPath(filePrefix);
+                var path = GetPath(fileProduct);
                 var token = TryReadToken(path);
                 // Unreadable, empty or oversized files are skipped without error, so the list may
                 // be empty.
-                if (token != null) list.Add(new StoredLicense(filePrefix, path, token));
+                if (token != null) list.Add(new StoredLicense(fileProduct, path, token));
             }
             return list;
         }
